@@ -20,7 +20,7 @@ public sealed class PlaybackQueue
     public Track? CurrentTrack =>
         CurrentIndex is int i && i >= 0 && i < _tracks.Count ? _tracks[i] : null;
 
-    public bool HasNext => CurrentIndex is int i && (RepeatMode == Repeat.One || i + 1 < _tracks.Count);
+    public bool HasNext => CurrentIndex is int i && (RepeatMode != Repeat.Off || i + 1 < _tracks.Count);
 
     public void SetTracks(IEnumerable<Track> tracks, int startAt = 0)
     {

@@ -41,10 +41,10 @@ public sealed class AlbumItem
             // Any class not listed here, including future ones, is labelled "Lossy".
             var format = FormatClassifier.Classify(Summary) switch
             {
-                FormatClass.DSD => "DSD",
-                FormatClass.MQA => "MQA",
+                FormatClass.Dsd => "DSD",
+                FormatClass.Mqa => "MQA",
                 FormatClass.HiRes => "Hi-Res",
-                FormatClass.CD => "CD",
+                FormatClass.Cd => "CD",
                 _ => "Lossy",
             };
             // For example, "Hi-Res · 2019". When the year is unknown, only the format is shown.

@@ -160,10 +160,10 @@ public sealed record BrowseCard
 
     public string BadgeText => Class switch
     {
-        FormatClass.LosslessDsd => "DSD",
-        FormatClass.LosslessMqa => "MQA",
-        FormatClass.LosslessHiRes => "Hi-Res",
-        FormatClass.LosslessCd => "CD",
+        FormatClass.Dsd => "DSD",
+        FormatClass.Mqa => "MQA",
+        FormatClass.HiRes => "Hi-Res",
+        FormatClass.Cd => "CD",
         _ => "Lossy",
     };
 }

@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Media;
 using DorriLio.Interop;
+using DorriLio.Library;
 using DorriLio.Library.Database;
 using DorriLio.Library.Import;
 using DorriLio.Library.Models;
@@ -184,7 +185,7 @@ public sealed partial class MainViewModel : ObservableObject
             System.IO.Path.Combine(dir, "artwork"));
 
         // The engine starts without an output device. Playback opens a device per track.
-        _engine.Initialize(createOutput: false);
+        _engine.Initialize(useNullBackend: true);
         LoadDevices();
         UpdateRepeatGlyph();
         ReloadTracks();
@@ -541,7 +542,7 @@ public sealed partial class MainViewModel : ObservableObject
                 // change before Play runs, but the captured track and device are still used.
                 var dop = await Task.Run(() => PelradorEngine.PackDop(track.FilePath));
                 StatusText = $"{Tracks.Count} tracks";
-                _engine.Play(dop, device.Index, exclusive: true);
+                _engine.Play(dop, device.Index, wantExclusive: true);
                 _playingViaDop = true;
             }
             else
@@ -660,19 +661,4 @@ public sealed partial class MainViewModel : ObservableObject
     {
         public override string ToString() => Display;
     }
-}
-
-/// <summary>One animated bar of the VoxBox level meter.</summary>
-public sealed partial class MeterBar : ObservableObject
-{
-    [ObservableProperty] public partial double Height { get; set; } = 3;
-}
-
-/// <summary>One row of the play-queue panel: the track plus its highlight state.</summary>
-public sealed class QueueRow(Track track, int index, bool isCurrent)
-{
-    public Track Track { get; } = track;
-    public int Index { get; } = index;
-    public string Title { get; } = track.Title;
-    public bool IsCurrent { get; } = isCurrent;
 }

@@ -5,7 +5,7 @@ namespace DorriLio.App.ViewModels;
 // Level meter bar whose height is bound in the view.
 public sealed partial class MeterBar : ObservableObject
 {
-    [ObservableProperty] private double _height;
+    [ObservableProperty] private double _height = 3;
 }
 
 // One row of the play queue panel.
@@ -14,6 +14,7 @@ public sealed class QueueRow(DorriLio.Library.Models.Track track, int index, boo
     public DorriLio.Library.Models.Track Track { get; } = track;
     public int Index { get; } = index;
     public bool IsCurrent { get; } = isCurrent;
+    public string Title { get; } = track.Title;
     /// <summary>
     /// Line and Marker are computed on each read and are not observable.
     /// </summary>

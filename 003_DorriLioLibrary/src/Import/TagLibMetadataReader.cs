@@ -41,6 +41,32 @@ public sealed class TagLibMetadataReader : IMetadataReader
         }
     }
 
+    public TrackMetadata Read(string filePath)
+    {
+        using var file = TagLibFile.Open(filePath);
+        var tag = file.Tag;
+        var props = file.Properties;
+        // MQA files carry their encoder and original rate in Xiph comment fields.
+        var xiph = file.GetTag(TagTypes.Xiph) as TagLib.Ogg.XiphComment;
+        var mqaEncoder = NonEmpty(xiph?.GetFirstField("MQAENCODER"));
+        return new TrackMetadata
+        {
+            Title = NonEmpty(tag.Title),
+            Artist = NonEmpty(tag.FirstPerformer),
+            Album = NonEmpty(tag.Album),
+            AlbumArtist = NonEmpty(tag.FirstAlbumArtist),
+            Genre = NonEmpty(tag.FirstGenre),
+            Year = tag.Year == 0 ? null : (int)tag.Year,
+            TrackNo = tag.Track == 0 ? null : (int)tag.Track,
+            DiscNo = tag.Disc == 0 ? null : (int)tag.Disc,
+            DurationMs = (int)(props?.Duration.TotalMilliseconds ?? 0),
+            SampleRate = props?.AudioSampleRate,
+            BitDepth = props is { BitsPerSample: > 0 } ? props.BitsPerSample : null,
+            IsMQA = mqaEncoder != null,
+            MqaOriginalSampleRate = int.TryParse(xiph?.GetFirstField("ORIGINALSAMPLERATE"), out var rate) ? rate : null,
+        };
+    }
+
     /// <summary>
     /// Blank or whitespace tag values count as missing.
     /// </summary>

@@ -4,6 +4,7 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
     internal class AutoInitialize
     {
+        [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void AccessWindowsAppSDK()
         {
             // The runtime loader reads this variable, so it must be set before the load call to

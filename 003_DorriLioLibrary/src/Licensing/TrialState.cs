@@ -1,0 +1,8 @@
+namespace DorriLio.Licensing;
+
+public enum TrialState
+{
+    NotStarted,
+    Active,
+    Ended,
+}
