@@ -30,6 +30,8 @@ public class LicensingTests
         WriteTrialStart(DateTime.UtcNow.AddDays(-14));
         Assert.Equal(TrialState.Ended, LicenseGate.CurrentTrial().State);
         Assert.False(LicenseGate.MayOpenPlayer());
+        WriteTrialStart(DateTime.UtcNow.AddDays(30));
+        Assert.Equal(TrialState.Ended, LicenseGate.CurrentTrial().State);
         // An ended trial cannot be started again.
         Assert.False(LicenseGate.StartTrial());
     }

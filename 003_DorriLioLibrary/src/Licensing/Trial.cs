@@ -19,8 +19,9 @@ public sealed record Trial(TrialState State, int DaysRemaining)
         if (!DateTime.TryParse(File.ReadAllText(path).Trim(), CultureInfo.InvariantCulture,
                 DateTimeStyles.RoundtripKind, out var start))
             return new Trial(TrialState.Ended, 0);
-        var elapsed = Math.Max((DateTime.UtcNow - start.ToUniversalTime()).TotalDays, 0);
-        return elapsed >= Days
+        // A start later than now (a clock set back) does not lengthen the trial.
+        var elapsed = (DateTime.UtcNow - start.ToUniversalTime()).TotalDays;
+        return elapsed < 0 || elapsed >= Days
             ? new Trial(TrialState.Ended, 0)
             : new Trial(TrialState.Active, Days - (int)elapsed);
     }
