@@ -61,7 +61,11 @@ public sealed class PelradorEngine : IDisposable
     public void RefreshDevices()
     {
         EnsureInitialized();
-        NativeMethods.RefreshDevices();
+        var rc = NativeMethods.RefreshDevices();
+        if (rc != 0)
+        {
+            throw new InvalidOperationException($"pelrador_refresh_devices failed with {rc}");
+        }
     }
 
     public IReadOnlyList<string> GetPlaybackDevices()
@@ -80,8 +84,9 @@ public sealed class PelradorEngine : IDisposable
             var rc = NativeMethods.DeviceName(i, buffer, buffer.Length);
             if (rc < 0)
             {
-                // A device whose name cannot be read is skipped, so list positions may not line up
-                // with native device indexes once any entry is dropped.
+                // A device whose name cannot be read keeps its place with an empty name, so list
+                // positions line up with native device indexes.
+                names.Add("");
                 continue;
             }
             // The native side writes a NUL-terminated string; with no NUL found, the whole
@@ -107,8 +112,9 @@ public sealed class PelradorEngine : IDisposable
             var rc = NativeMethods.AsioDriverName(i, buffer, buffer.Length);
             if (rc < 0)
             {
-                // Skipped drivers shift later names, so a list position is not always the index to
-                // pass to PlayAsio.
+                // A driver whose name cannot be read keeps its place with an empty name, so a list
+                // position is the index to pass to PlayAsio.
+                names.Add("");
                 continue;
             }
             var end = Array.IndexOf(buffer, (byte)0);
@@ -173,8 +179,14 @@ public sealed class PelradorEngine : IDisposable
     public double Volume
     {
         get => NativeMethods.GetVolume();
-        // The native return code is discarded, so a rejected volume fails silently.
-        set => NativeMethods.SetVolume(value);
+        set
+        {
+            var rc = NativeMethods.SetVolume(value);
+            if (rc != 0)
+            {
+                throw new InvalidOperationException($"pelrador_set_volume failed with {rc}");
+            }
+        }
     }
 
     /// <summary>

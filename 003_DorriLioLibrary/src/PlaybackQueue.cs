@@ -48,7 +48,11 @@ public sealed class PlaybackQueue
         // e.g. current 2 in a 5-track list inserts at 3.
         var insertAt = Math.Min((CurrentIndex ?? -1) + 1, _tracks.Count);
         _tracks.InsertRange(insertAt, newTracks);
-        var origInsertAt = Math.Min((CurrentIndex ?? -1) + 1, _originalTracks.Count);
+        // While shuffled, CurrentIndex is a shuffled position, so the current track is looked up in
+        // the original order.
+        var origInsertAt = ShuffleEnabled && CurrentTrack is { } current
+            ? _originalTracks.FindIndex(t => t.Id == current.Id) + 1
+            : Math.Min((CurrentIndex ?? -1) + 1, _originalTracks.Count);
         _originalTracks.InsertRange(origInsertAt, newTracks);
     }
 
@@ -114,7 +118,10 @@ public sealed class PlaybackQueue
         if (CurrentIndex is not int i) return;
 
         var current = _tracks[i];
-        _tracks = ShuffleEnabled ? Shuffled(_originalTracks) : _originalTracks.ToList();
+        // Shuffling moves the current track to the front, so no track is left behind it.
+        _tracks = ShuffleEnabled
+            ? Shuffled(_originalTracks, _originalTracks.FindIndex(t => t.Id == current.Id))
+            : _originalTracks.ToList();
         // Matching is by Id, so if an Id appears more than once, its first copy becomes current.
         // If the Id is missing, the first track becomes current.
         var newIdx = _tracks.FindIndex(t => t.Id == current.Id);

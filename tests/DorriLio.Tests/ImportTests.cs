@@ -33,6 +33,7 @@ public class ImportTests
         var path = lib.Wav("a/1.wav", "Old Title", "Ann", "Blue", "Jazz", track: 1);
         lib.Importer.ImportFolder(lib.Music);
         var id = lib.Tracks.Find(path)!.Id;
+        var added = lib.Tracks.Find(path)!.DateAdded;
         lib.Tracks.SetFavorite(id!.Value, true);
 
         new TagLibTagWriter().Write(path, new TagEdits { Title = "New Title", Genre = "", TrackNo = 7 });
@@ -40,6 +41,8 @@ public class ImportTests
 
         var track = lib.Tracks.Find(path)!;
         Assert.Equal(("New Title", null, 7, id, true), (track.Title, track.Genre, track.TrackNo, track.Id, track.IsFavorite));
+        // The date added is read back as UTC, so saving the track again keeps it.
+        Assert.Equal((added, DateTimeKind.Utc), (track.DateAdded, track.DateAdded!.Value.Kind));
         Assert.Equal("Ann", new TagLibMetadataReader().Read(path).Artist);
         // Nothing changed since, so a second refresh saves nothing.
         Assert.False(lib.Importer.RefreshTrack(path));

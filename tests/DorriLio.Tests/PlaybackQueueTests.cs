@@ -47,11 +47,16 @@ public class PlaybackQueueTests
         var queue = new PlaybackQueue();
         queue.SetTracks(Tracks(20), startAt: 4);
         queue.ToggleShuffle();
-        Assert.Equal("T5", queue.CurrentTrack!.Title);
+        // The current track leads the shuffled queue, so no track is left behind it.
+        Assert.Equal((0, "T5"), (queue.CurrentIndex!.Value, queue.CurrentTrack!.Title));
         Assert.Equal(Tracks(20).Select(t => t.Title).Order(), queue.Tracks.Select(t => t.Title).Order());
 
+        // Play next while shuffled: unshuffled, it follows the current track.
+        queue.InsertNext([new Track { Id = 21, Title = "Next", DurationMs = 1, FilePath = "21.wav" }]);
         queue.ToggleShuffle();
-        Assert.Equal(Tracks(20).Select(t => t.Title), queue.Tracks.Select(t => t.Title));
+        var order = Tracks(20).Select(t => t.Title).ToList();
+        order.Insert(5, "Next");
+        Assert.Equal(order, queue.Tracks.Select(t => t.Title));
         Assert.Equal(4, queue.CurrentIndex);
 
         // Shuffle on: a new queue starts with the chosen track.

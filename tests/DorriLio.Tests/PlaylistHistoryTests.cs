@@ -1,3 +1,4 @@
+using System.Globalization;
 using DorriLio.Library.Database;
 
 namespace DorriLio.Tests;
@@ -40,9 +41,14 @@ public class PlaylistHistoryTests
             Thread.Sleep(5);
         }
 
-        Assert.Equal(6, history.TotalPlays());
+        Assert.Equal((6, 3), (history.TotalPlays(), history.UniqueTracks()));
         Assert.Equal(6, history.PlaysSince(before));
         Assert.Equal(0, history.PlaysSince(DateTime.UtcNow.AddMinutes(1)));
+        // Counted under a culture with another calendar, the same plays are found.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { Assert.Equal(6, history.PlaysSince(before)); }
+        finally { CultureInfo.CurrentCulture = culture; }
         Assert.Equal(["Red One", "Blue One", "Blue Two"], history.Recent(10).Select(r => r.Track.Title));
         Assert.Equal([("Red One", "Bob", 3), ("Blue One", "Ann", 2), ("Blue Two", "Ann", 1)],
             history.TopTracks(10).Select(t => (t.Entry.Track.Title, t.Entry.ArtistName, t.Plays)));

@@ -38,8 +38,8 @@ public sealed partial class HistoryViewModel : ObservableObject
         TotalPlays = history.TotalPlays();
         // A rolling window of seven days back from now in UTC, not the calendar week.
         PlaysThisWeek = history.PlaysSince(DateTime.UtcNow.AddDays(-7));
-        // Counts the rows in Recent, so the value is never above 100.
-        UniqueTracks = Recent.Count;
+        // Counts every distinct track in the history, not only the 100 rows in Recent.
+        UniqueTracks = history.UniqueTracks();
     }
 
     public Task PlayRecentAsync(TrackWithNames item)

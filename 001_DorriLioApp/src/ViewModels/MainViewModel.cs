@@ -147,6 +147,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         _queue.ToggleShuffle();
         ShuffleEnabled = _queue.ShuffleEnabled;
+        RefreshQueueView();
     }
 
     [RelayCommand]

@@ -31,13 +31,20 @@ command.CommandText = "SELECT COUNT(*) FROM playbackHistory";
 return Convert.ToInt32(command.ExecuteScalar());
 }
 
+public int UniqueTracks()
+{
+using var command = _connection.CreateCommand();
+command.CommandText = "SELECT COUNT(DISTINCT trackId) FROM playbackHistory";
+return Convert.ToInt32(command.ExecuteScalar());
+}
+
 public int PlaysSince(DateTime utc)
 {
 using var command = _connection.CreateCommand();
 command.CommandText = "SELECT COUNT(*) FROM playbackHistory WHERE playedAt >= $since";
 // The bound text must have the same format as stored playedAt values for the >= comparison, which
 // compares text, to order correctly.
-command.Parameters.AddWithValue("$since", utc.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+command.Parameters.AddWithValue("$since", utc.ToString(Sql.DateFormat, System.Globalization.CultureInfo.InvariantCulture));
 return Convert.ToInt32(command.ExecuteScalar());
 }
 

@@ -17,14 +17,14 @@ internal static class Sql
 
     /// <summary>
     /// SQL NULL is sent as DBNull. Bools become 0/1 to match the BOOLEAN columns read back with
-    /// GetInt32. DateTimes are stored as UTC, and ToUniversalTime treats an Unspecified kind as
-    /// local.
+    /// GetInt32. DateTimes are stored as UTC in the invariant culture's calendar, and
+    /// ToUniversalTime treats an Unspecified kind as local.
     /// </summary>
     public static object DbValue(object? value) => value switch
     {
         null => DBNull.Value,
         bool b => b ? 1 : 0,
-        DateTime d => d.ToUniversalTime().ToString(DateFormat),
+        DateTime d => d.ToUniversalTime().ToString(DateFormat, System.Globalization.CultureInfo.InvariantCulture),
         _ => value,
     };
 
@@ -45,8 +45,8 @@ internal static class Sql
     {
         string? text = reader.GetStringOrNull(ordinal);
         return text is null ? null
-            : DateTime.TryParse(text, null,
-                System.Globalization.DateTimeStyles.AdjustToUniversal, out var dt)
+            : DateTime.TryParse(text, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var dt)
                 ? dt
                 : null;
     }
