@@ -32,8 +32,8 @@ public class ImportTests
         using var lib = new TestLibrary();
         var path = lib.Wav("a/1.wav", "Old Title", "Ann", "Blue", "Jazz", track: 1);
         lib.Importer.ImportFolder(lib.Music);
-        var id = lib.Tracks.Find(path)!.Id;
-        var added = lib.Tracks.Find(path)!.DateAdded;
+        var imported = lib.Tracks.Find(path)!;
+        var (id, added) = (imported.Id, imported.DateAdded);
         lib.Tracks.SetFavorite(id!.Value, true);
 
         new TagLibTagWriter().Write(path, new TagEdits { Title = "New Title", Genre = "", TrackNo = 7 });

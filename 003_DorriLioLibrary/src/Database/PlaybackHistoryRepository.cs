@@ -44,7 +44,7 @@ using var command = _connection.CreateCommand();
 command.CommandText = "SELECT COUNT(*) FROM playbackHistory WHERE playedAt >= $since";
 // The bound text must have the same format as stored playedAt values for the >= comparison, which
 // compares text, to order correctly.
-command.Parameters.AddWithValue("$since", utc.ToString(Sql.DateFormat, System.Globalization.CultureInfo.InvariantCulture));
+command.Parameters.AddWithValue("$since", Sql.DbValue(utc));
 return Convert.ToInt32(command.ExecuteScalar());
 }
 
