@@ -182,7 +182,7 @@ public sealed partial class MainViewModel : ObservableObject
         _browse = new BrowseQueries(_db.Connection);
         _importer = new LibraryImporter(
             _trackRepo, new AlbumRepository(_db.Connection), new ArtistRepository(_db.Connection),
-            new FolderRepository(_db.Connection), new DorriLio.Library.Import.TagLibMetadataReader(),
+            new FolderRepository(_db.Connection), new TagLibMetadataReader(),
             System.IO.Path.Combine(dir, "artwork"));
 
         // The engine starts without an output device. Playback opens a device per track.
@@ -384,15 +384,15 @@ public sealed partial class MainViewModel : ObservableObject
 
     // ── EQ ────────────────────────────────────────────────────────
     public bool EqUserEnabled { get; private set; }
-    public DorriLio.Library.Database.EqPresetRepository EqPresetRepo => new(_db.Connection);
+    public EqPresetRepository EqPresetRepo => new(_db.Connection);
 
     public void SetEqUserEnabled(bool enabled) => EqUserEnabled = enabled;
 
     /// <summary>AutoEq ParametricEq.txt: preamp + up to 10 PK biquads → engine bands.</summary>
-    public void ApplyParametricProfile(DorriLio.Library.Import.AutoEq.ParametricProfile profile)
+    public void ApplyParametricProfile(AutoEq.ParametricProfile profile)
     {
         // Bands beyond the first 10 are dropped.
-        var bands = profile.Bands.Take(10).Select(b => new DorriLio.Interop.PelradorEqBand
+        var bands = profile.Bands.Take(10).Select(b => new PelradorEqBand
         {
             Frequency = b.Frequency, GainDb = b.GainDb, Q = b.Q, Shape = b.Shape,
         }).ToArray();
@@ -403,7 +403,7 @@ public sealed partial class MainViewModel : ObservableObject
     public void ApplyEqProfile(double[] gainsDb, double preampDb)
     {
         // Always 10 bands. Missing gains are 0 dB and extra gains are ignored. The Q of 1.41 and
-        // shape 0 apply to every band.
+        // the peaking shape apply to every band.
         var bands = new PelradorEqBand[EqFrequencies.Length];
         for (var i = 0; i < bands.Length; i++)
             bands[i] = new PelradorEqBand
@@ -411,7 +411,7 @@ public sealed partial class MainViewModel : ObservableObject
                 Frequency = EqFrequencies[i],
                 GainDb = i < gainsDb.Length ? gainsDb[i] : 0,
                 Q = 1.41,
-                Shape = 0,
+                Shape = PelradorEqBand.ShapePeak,
             };
         _engine.SetEqProfile(bands, preampDb);
     }
@@ -556,11 +556,11 @@ public sealed partial class MainViewModel : ObservableObject
             NowTitle = track.Title;
             // Artist, album and artwork come from the library snapshot. A queued track that is no
             // longer in _allTracks shows empty names and no artwork.
-            var span = _allTracks.FirstOrDefault(t => t.Track.Id == track.Id);
-            NowArtist = span?.ArtistName ?? "";
-            NowAlbum = span?.AlbumTitle ?? "";
+            var entry = _allTracks.FirstOrDefault(t => t.Track.Id == track.Id);
+            NowArtist = entry?.ArtistName ?? "";
+            NowAlbum = entry?.AlbumTitle ?? "";
             _nowAlbumId = track.AlbumId;
-            SetNowArtwork(span?.ArtworkPath);
+            SetNowArtwork(entry?.ArtworkPath);
             RefreshQueueView();
             if (track.Id is { } tid) HistoryRepo.Record(tid);
         }
