@@ -42,14 +42,13 @@ public static class TrackMenu
         var add = new MenuFlyoutSubItem { Text = "Add to Playlist" };
         foreach (var pl in vm.PlaylistRepo.All())
         {
-            var target = pl;
-            var item = new MenuFlyoutItem { Text = target.Name };
+            var item = new MenuFlyoutItem { Text = pl.Name };
             item.Click += (_, _) =>
             {
                 // Playlists returned by All() must carry an Id, because the null-forgiving Value
                 // throws otherwise.
-                vm.PlaylistRepo.AddTrack(target.Id!.Value, id);
-                vm.StatusText = $"Added to '{target.Name}'";
+                vm.PlaylistRepo.AddTrack(pl.Id!.Value, id);
+                vm.StatusText = $"Added to '{pl.Name}'";
             };
             add.Items.Add(item);
         }
@@ -139,8 +138,8 @@ public static class TrackMenu
         var edits = new DorriLio.Library.Import.TagEdits
         {
             Title = title.Text, Artist = artist.Text, Album = album.Text, Genre = genre.Text,
-            Year = int.TryParse(year.Text, out var y) ? y : (int?)null,
-            TrackNo = int.TryParse(trackNo.Text, out var tn) ? tn : (int?)null,
+            Year = int.TryParse(year.Text, out var y) ? y : null,
+            TrackNo = int.TryParse(trackNo.Text, out var tn) ? tn : null,
         };
         await vm.SaveTagEditsAsync(track.FilePath, edits);
     }
