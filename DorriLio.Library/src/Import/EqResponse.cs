@@ -33,13 +33,13 @@ public static class EqResponse
         // Dividing through by a0 leaves the denominator's leading coefficient at 1, as the
         // transfer function below expects.
         b0 /= a0; b1 /= a0; b2 /= a0;
-        double numA1 = a1 / a0, numA2 = a2 / a0;
+        double normA1 = a1 / a0, normA2 = a2 / a0;
 
         double w = 2 * Math.PI * frequency / sampleRate;
         double cos1 = Math.Cos(w), cos2 = Math.Cos(2 * w), sin1 = Math.Sin(w), sin2 = Math.Sin(2 * w);
         // Evaluates the numerator and denominator on the unit circle at z = e^{jw}.
         double reNum = b0 + b1 * cos1 + b2 * cos2, imNum = -(b1 * sin1 + b2 * sin2);
-        double reDen = 1 + numA1 * cos1 + numA2 * cos2, imDen = -(numA1 * sin1 + numA2 * sin2);
+        double reDen = 1 + normA1 * cos1 + normA2 * cos2, imDen = -(normA1 * sin1 + normA2 * sin2);
         double mag = Math.Sqrt((reNum * reNum + imNum * imNum) / (reDen * reDen + imDen * imDen));
         return 20 * Math.Log10(mag);
     }

@@ -4,7 +4,7 @@ namespace DorriLio.Library.Models;
 /// Aggregated artist statistics for the browse button row. Includes format-label
 /// flags so the UI can show badges per scan vocabulary (DSD/Hi-Res/CD/Lossy)
 /// without fetching the individual tracks. Not persisted — materialized by
-/// <c>GetArtistsAsync</c>.
+/// <c>BrowseQueries.ArtistSummaries</c>.
 /// </summary>
 public sealed record ArtistSummary : IFormatClassifiable
 {

@@ -2,7 +2,7 @@ namespace DorriLio.Library.Models;
 
 /// <summary>
 /// Aggregated genre statistics. Includes format-label flags for per-button
-/// badging. Not persisted — materialized by <c>GetGenresAsync</c>.
+/// badging. Not persisted — materialized by <c>BrowseQueries.GenreSummaries</c>.
 /// </summary>
 public sealed record GenreSummary : IFormatClassifiable
 {
