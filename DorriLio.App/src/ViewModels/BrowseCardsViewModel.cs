@@ -66,7 +66,7 @@ public sealed partial class BrowseCardsViewModel : ObservableObject
         Apply();
     }
 
-    /// <summary>Sets the format filter: "all" or a <see cref="FormatClass"/> name (DSD/PCM/MP3).</summary>
+    /// <summary>Sets the format filter: "all" or a <see cref="FormatClass"/> name (HiRes, Mqa, Dsd, Cd or Lossy).</summary>
     public void SetFilter(string key)
     {
         _filter = key;
